@@ -1,0 +1,5 @@
+using UnityEngine;
+
+public class FingerData {
+    public Vector3 averageLocalDelta;
+}

@@ -1,0 +1,66 @@
+// Ad service stand-in: no ad is ready unless a test says so; Show answers with the result a test chose.
+using System;
+
+namespace UnityEngine.Advertisements
+{
+	public enum ShowResult
+	{
+		Failed,
+		Skipped,
+		Finished
+	}
+
+	public class ShowOptions
+	{
+		public Action<ShowResult> resultCallback;
+		public string gamerSid;
+	}
+
+	public static class Advertisement
+	{
+		static bool ready;
+		static ShowResult result = ShowResult.Finished;
+
+		// How many ads were shown since the start or the last ResetForTest.
+		public static int ShowCount;
+
+		public static bool isInitialized {
+			get { return true; }
+		}
+
+		public static void Initialize(string gameId, bool testMode)
+		{
+		}
+
+		public static bool IsReady(string placementId)
+		{
+			return ready;
+		}
+
+		public static void Show(string placementId, ShowOptions options)
+		{
+			Debug.Log("Ad shown: " + placementId);
+			ShowCount++;
+			if (options != null && options.resultCallback != null) {
+				options.resultCallback(result);
+			}
+		}
+
+		public static void SetReadyForTest(bool isReady)
+		{
+			ready = isReady;
+		}
+
+		public static void SetResultForTest(ShowResult showResult)
+		{
+			result = showResult;
+		}
+
+		public static void ResetForTest()
+		{
+			ready = false;
+			result = ShowResult.Finished;
+			ShowCount = 0;
+		}
+	}
+}

@@ -1,0 +1,86 @@
+// Engine stand-in (Unity is not available here): materials and renderers.
+using System.Collections.Generic;
+
+namespace UnityEngine {
+    public class Material : Object {
+        Dictionary<string, float> m_Floats = new Dictionary<string, float>();
+        Dictionary<string, Color> m_Colors = new Dictionary<string, Color>();
+
+        public Color color { get; set; } = Color.white;
+        public Texture mainTexture { get; set; }
+        public Vector2 mainTextureScale { get; set; } = new Vector2(1f, 1f);
+        public Vector2 mainTextureOffset { get; set; } = new Vector2(0f, 0f);
+        public int renderQueue { get; set; } = 2000;
+
+        public Material() { }
+
+        public Material(Material source) {
+            name = source.name;
+            color = source.color;
+            mainTexture = source.mainTexture;
+            mainTextureScale = source.mainTextureScale;
+            mainTextureOffset = source.mainTextureOffset;
+            renderQueue = source.renderQueue;
+            m_Floats = new Dictionary<string, float>(source.m_Floats);
+            m_Colors = new Dictionary<string, Color>(source.m_Colors);
+        }
+
+        public void SetFloat(string propertyName, float value) {
+            m_Floats[propertyName] = value;
+        }
+
+        public float GetFloat(string propertyName) {
+            float value;
+            return m_Floats.TryGetValue(propertyName, out value) ? value : 0f;
+        }
+
+        // "_Color" is the main colour, as in the engine's standard shaders.
+        public void SetColor(string propertyName, Color value) {
+            if (propertyName == "_Color") color = value;
+            else m_Colors[propertyName] = value;
+        }
+
+        public Color GetColor(string propertyName) {
+            if (propertyName == "_Color") return color;
+            Color value;
+            return m_Colors.TryGetValue(propertyName, out value) ? value : new Color(0f, 0f, 0f, 0f);
+        }
+    }
+
+    public class Renderer : Component {
+        Material[] m_Materials = new Material[0];
+
+        public bool enabled { get; set; } = true;
+
+        public Material material {
+            get { return m_Materials.Length > 0 ? m_Materials[0] : null; }
+            set {
+                if (m_Materials.Length == 0) m_Materials = new Material[1];
+                m_Materials[0] = value;
+            }
+        }
+
+        public Material sharedMaterial {
+            get { return material; }
+            set { material = value; }
+        }
+
+        public Material[] materials {
+            get { return (Material[])m_Materials.Clone(); }
+            set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
+        }
+
+        public Material[] sharedMaterials {
+            get { return materials; }
+            set { materials = value; }
+        }
+
+        protected internal override void OnCloned(Component source) {
+            base.OnCloned(source);
+            m_Materials = (Material[])m_Materials.Clone();
+        }
+    }
+
+    public class MeshRenderer : Renderer {
+    }
+}
