@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 using DeadMosquito.AndroidGoodies;
@@ -36,11 +37,11 @@ public class Host {
     }
 
     /// <summary>
-    /// Runs one command line; a '#' starts a comment.
+    /// Runs one command line; a '#' standing as a word starts a comment ("#RRGGBB" is a colour).
     /// </summary>
     public void Run(string line) {
-        int hash = line.IndexOf('#');
-        string[] words = (hash >= 0 ? line.Substring(0, hash) : line).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+        var comment = Regex.Match(line, @"(^|\s)#(\s|$)");
+        string[] words = (comment.Success ? line.Substring(0, comment.Index) : line).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) {
             return;
         }

@@ -1,4 +1,4 @@
-// Sign-in and analytics service stand-in: initialises at once and logs the app events.
+// Sign-in and analytics service stand-in: initialises on the next frame, as the service answers later, and logs the app events.
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
@@ -15,10 +15,27 @@ namespace Facebook.Unity
 
 		public static void Init(InitDelegate onInitComplete = null, HideUnityDelegate onHideUnity = null)
 		{
-			IsInitialized = true;
 			Debug.Log("FB: Init");
-			if (onInitComplete != null) {
-				onInitComplete();
+			new GameObject("FacebookSDK").AddComponent<InitAnswer>().onInitComplete = onInitComplete;
+		}
+
+		// A new app start: nothing is initialised yet.
+		public static void ResetForTest()
+		{
+			IsInitialized = false;
+		}
+
+		class InitAnswer : MonoBehaviour
+		{
+			public InitDelegate onInitComplete;
+
+			void Update()
+			{
+				IsInitialized = true;
+				Destroy(gameObject);
+				if (onInitComplete != null) {
+					onInitComplete();
+				}
 			}
 		}
 

@@ -15,7 +15,8 @@ namespace UnityEngine {
             set { s_PersistentDataPath = value; }
         }
 
-        public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
+        // Default: the StreamingAssets copy beside the program; a test may point it at a copy.
+        public static string streamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string dataPath { get { return AppContext.BaseDirectory; } }
         public static bool isEditor { get { return false; } }
         public static bool isPlaying { get { return true; } }
