@@ -50,12 +50,8 @@ public static class SlimeStorage {
             throw new FileNotFoundException(www.error, fname);
         }
         var serializer = new DataContractSerializer(typeof(SlimeData));
-        try {
-            using (var stream = new MemoryStream(www.bytes)) {
-                return (SlimeData)serializer.ReadObject(stream);
-            }
-        } catch (System.Xml.XmlException e) {
-            throw new SerializationException("Damaged slime file: " + fname, e);
+        using (var stream = new MemoryStream(www.bytes)) {
+            return (SlimeData)serializer.ReadObject(stream);
         }
     }
 
