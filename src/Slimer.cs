@@ -2776,7 +2776,7 @@ public class Slimer : MonoBehaviour {
                 ShowAdThenRun("video", thenRun);
             } else {
                 var eventData = new Dictionary<string, object>() {
-                        { "counterMax", AD_CHANGE_COUNTER_MAX }
+                        { "counterMax", AD_CREATE_COUNTER_MAX }
                     };
                 AnalyticsEvent("AdNotReady", eventData);
                 thenRun();

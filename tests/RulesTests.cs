@@ -35,6 +35,17 @@ public class RulesTests {
         }
     }
 
+    [Fact]
+    public void CreateAdThatIsNotReadyReportsTheCreateCounter() {
+        using (var game = new Game()) {
+            PlayerPrefs.SetInt("AdCreateCounter", 2);
+            game.AllowAds();
+            game.Run("send OnCreateStart");
+            Assert.Equal("Sent an Analytics Event: AdNotReady - counterMax: 3", game.LastEvent("AdNotReady"));
+            Assert.True(Game.IsActive("CreatePanel"));
+        }
+    }
+
     [Theory]
     [InlineData("???")] // base64 with a '/'
     [InlineData("שלום")]
