@@ -17,23 +17,41 @@ public class Host {
     public readonly GameObject slime;
     public readonly Slimer slimer;
     Vector2 fingerPosition;
+    readonly bool paced;
+    readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+    double nextFrameTime;
 
-    public Host(string dataDir) {
+    public Host(string dataDir, bool paced = false) {
+        this.paced = paced;
         slime = Scene.Build(dataDir);
         slimer = slime.GetComponent<Slimer>();
+        Step();
+    }
+
+    // one frame; when paced, not sooner than Application.targetFrameRate allows, as on a device
+    void Step() {
         EngineHost.RunFrame();
+        if (paced) {
+            nextFrameTime += 1.0 / Application.targetFrameRate;
+            double wait = nextFrameTime - clock.Elapsed.TotalSeconds;
+            if (wait > 0) {
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(wait));
+            } else {
+                nextFrameTime -= wait;
+            }
+        }
     }
 
     public void Frames(int count) {
         for (int i = 0; i < count; i++) {
-            EngineHost.RunFrame();
+            Step();
         }
     }
 
     void Touch(Vector2 position, TouchPhase phase) {
         fingerPosition = position;
         Input.SetTouches(new Touch() { fingerId = 0, position = position, phase = phase });
-        EngineHost.RunFrame();
+        Step();
     }
 
     /// <summary>
@@ -63,18 +81,18 @@ public class Host {
             break;
         case "release":
             Input.SetTouches();
-            EngineHost.RunFrame();
+            Step();
             break;
         case "key":
             var key = (KeyCode)Enum.Parse(typeof(KeyCode), words[1]);
             Input.SetKey(key, true);
-            EngineHost.RunFrame();
+            Step();
             Input.SetKey(key, false);
             break;
         case "shake":
             var still = Input.acceleration;
             Input.SetAcceleration(new Vector3(3, 3, 3));
-            EngineHost.RunFrame();
+            Step();
             Input.SetAcceleration(still);
             break;
         case "send":

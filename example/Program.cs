@@ -17,7 +17,7 @@ public static class Program {
                 script = args[i];
             }
         }
-        var host = new Host(Path.GetFullPath(dataDir));
+        var host = new Host(Path.GetFullPath(dataDir), true);
         var input = script == null ? Console.In : new StreamReader(script);
         string line;
         while ((line = input.ReadLine()) != null) {
