@@ -2761,12 +2761,8 @@ public class Slimer : MonoBehaviour {
     public void OnCreateStart() {
         DisableMainUI();
         Action thenRun = () => OnCreateAfterAd();
-        if (!IsAdAllowed()) {
-            thenRun();
-            return;
-        }
         // An ad is shown on every third create once the time gap allows it.
-        if (PlayerPrefs.GetInt("AdCreateCounter", 0) == AD_CREATE_COUNTER_MAX - 1) {
+        if (IsAdAllowed() && PlayerPrefs.GetInt("AdCreateCounter", 0) == AD_CREATE_COUNTER_MAX - 1) {
             if (Advertisement.IsReady("video")) {
                 DisableSlimeGraphics();
                 var eventData = new Dictionary<string, object>() {
