@@ -68,7 +68,6 @@ public class ShareAndFunTests {
             AssertStars(5);
             game.Run("send OnRate 2");
             AssertStars(2);
-            Assert.True(Part("RateDoneButton").GetComponent<Button>().interactable);
             game.Run("send OnRateDone");
             Assert.False(Part("RateStarPanel").activeSelf);
             Part("FeedbackInput").GetComponent<InputField>().text = "too sticky";

@@ -8,24 +8,11 @@ namespace Firebase
 {
 	public enum DependencyStatus
 	{
-		Available,
-		UnavailableDisabled,
-		UnavailableInvalid,
-		UnavilableMissing,
-		UnavailablePermission,
-		UnavailableUpdaterequired,
-		UnavailableUpdating,
-		UnavailableOther
+		Available
 	}
 
 	public class FirebaseApp
 	{
-		static readonly FirebaseApp defaultInstance = new FirebaseApp();
-
-		public static FirebaseApp DefaultInstance {
-			get { return defaultInstance; }
-		}
-
 		public static Task<DependencyStatus> CheckAndFixDependenciesAsync()
 		{
 			return Task.FromResult(DependencyStatus.Available);

@@ -5,11 +5,6 @@ namespace Tastybits.NativeGallery
 {
 	public enum ImageOrientation
 	{
-		UNKNOWN,
-		UP,
-		DOWN,
-		LEFT,
-		RIGHT
 	}
 
 	public delegate void GalleryCallback(Texture2D texture, WWW videoWWW, ImageOrientation orientation);

@@ -6,14 +6,12 @@ namespace UnityEngine.Advertisements
 	public enum ShowResult
 	{
 		Failed,
-		Skipped,
 		Finished
 	}
 
 	public class ShowOptions
 	{
 		public Action<ShowResult> resultCallback;
-		public string gamerSid;
 	}
 
 	public static class Advertisement
@@ -23,14 +21,6 @@ namespace UnityEngine.Advertisements
 
 		// How many ads were shown since the start or the last ResetForTest.
 		public static int ShowCount;
-
-		public static bool isInitialized {
-			get { return true; }
-		}
-
-		public static void Initialize(string gameId, bool testMode)
-		{
-		}
 
 		public static bool IsReady(string placementId)
 		{
@@ -49,11 +39,6 @@ namespace UnityEngine.Advertisements
 		public static void SetReadyForTest(bool isReady)
 		{
 			ready = isReady;
-		}
-
-		public static void SetResultForTest(ShowResult showResult)
-		{
-			result = showResult;
 		}
 
 		public static void ResetForTest()

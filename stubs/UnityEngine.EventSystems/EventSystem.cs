@@ -24,6 +24,5 @@ namespace UnityEngine.EventSystems {
     }
 
     public struct RaycastResult {
-        public GameObject gameObject { get; set; }
     }
 }

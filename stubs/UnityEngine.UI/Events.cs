@@ -13,10 +13,6 @@ namespace UnityEngine.Events {
             if (call != null) m_Listeners.Add(call);
         }
 
-        public void RemoveListener(UnityAction call) {
-            m_Listeners.RemoveAll(l => l == call);
-        }
-
         public void RemoveAllListeners() {
             m_Listeners.Clear();
         }
@@ -33,18 +29,6 @@ namespace UnityEngine.Events {
 
     public class UnityEvent<T0> {
         List<UnityAction<T0>> m_Listeners = new List<UnityAction<T0>>();
-
-        public void AddListener(UnityAction<T0> call) {
-            if (call != null) m_Listeners.Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0> call) {
-            m_Listeners.RemoveAll(l => l == call);
-        }
-
-        public void RemoveAllListeners() {
-            m_Listeners.Clear();
-        }
 
         public void Invoke(T0 arg0) {
             foreach (var call in m_Listeners.ToArray()) call(arg0);

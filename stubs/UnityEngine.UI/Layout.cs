@@ -2,7 +2,6 @@
 namespace UnityEngine.UI {
     public class ScrollRect : Behaviour {
         public Vector2 velocity { get; set; }
-        public RectTransform content { get; set; }
     }
 
     public class LayoutGroup : Behaviour {
@@ -10,10 +9,5 @@ namespace UnityEngine.UI {
     }
 
     public class VerticalLayoutGroup : LayoutGroup {
-        public float spacing { get; set; }
-    }
-
-    public class HorizontalLayoutGroup : LayoutGroup {
-        public float spacing { get; set; }
     }
 }

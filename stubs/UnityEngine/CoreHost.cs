@@ -268,7 +268,7 @@ namespace UnityEngine {
             s_Coroutines.RemoveAll(s_IsDone);
         }
 
-        // Runs the routine until its next wait: null, WaitForEndOfFrame and anything unknown wait
+        // Runs the routine until its next wait: null and anything unknown wait
         // one frame, WaitForSeconds waits game time, a nested IEnumerator runs inside it, a
         // Coroutine is waited for.
         static void Step(Coroutine co) {
@@ -398,10 +398,6 @@ namespace UnityEngine {
         }
     }
 
-    // Resumes in the next frame, as null does.
-    public sealed class WaitForEndOfFrame : YieldInstruction {
-    }
-
     // The host's deterministic frame clock: every frame lasts 1/30 s.
     public static class Time {
         internal static double s_Time;
@@ -413,7 +409,6 @@ namespace UnityEngine {
 
         public static float time { get { return (float)s_Time; } }
         public static float deltaTime { get { return s_DeltaTime; } }
-        public static float unscaledTime { get { return (float)s_UnscaledTime; } }
         public static float unscaledDeltaTime { get { return s_UnscaledDeltaTime; } }
         public static float realtimeSinceStartup { get { return (float)s_UnscaledTime; } }
         public static int frameCount { get { return s_FrameCount; } }
@@ -454,17 +449,9 @@ namespace UnityEngine {
 
         public static Touch[] touches { get { return (Touch[])s_Touches.Clone(); } }
 
-        public static int touchCount { get { return s_Touches.Length; } }
-
-        public static Touch GetTouch(int index) { return s_Touches[index]; }
-
         public static bool GetKey(KeyCode key) { return s_Held.Contains(key); }
 
         public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
-
-        public static bool GetKeyUp(KeyCode key) { return s_Up.Contains(key); }
-
-        public static Vector3 mousePosition { get { return new Vector3(0f, 0f, 0f); } }
 
         public static void SetTouches(params Touch[] touches) {
             s_Touches = touches == null ? new Touch[0] : (Touch[])touches.Clone();
@@ -502,11 +489,5 @@ namespace UnityEngine {
 
         public static int width { get { return s_Width; } }
         public static int height { get { return s_Height; } }
-        public static float dpi { get { return 0f; } }
-
-        public static void SetResolution(int width, int height, bool fullscreen) {
-            s_Width = width;
-            s_Height = height;
-        }
     }
 }

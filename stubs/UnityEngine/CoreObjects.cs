@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine {
     // Plain reference equality: a destroyed object is not "null".
@@ -12,10 +11,6 @@ namespace UnityEngine {
         public virtual string name {
             get { return m_Name; }
             set { m_Name = value; }
-        }
-
-        public override string ToString() {
-            return name + " (" + GetType().FullName + ")";
         }
 
         // GameObject: deep copy placed at the scene root. Material: new Material(original).
@@ -89,8 +84,6 @@ namespace UnityEngine {
 
         public Transform transform { get { return m_Transform; } }
 
-        public GameObject gameObject { get { return this; } }
-
         public bool activeSelf { get { return m_ActiveSelf; } }
 
         public bool activeInHierarchy {
@@ -114,14 +107,6 @@ namespace UnityEngine {
                 if (list[i] is T) return (T)(object)list[i];
             }
             return default(T);
-        }
-
-        public Component GetComponent(Type type) {
-            var list = m_Components;
-            for (int i = 0; i < list.Count; i++) {
-                if (type.IsInstanceOfType(list[i])) return list[i];
-            }
-            return null;
         }
 
         public T[] GetComponents<T>() {
@@ -264,15 +249,9 @@ namespace UnityEngine {
 
         public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
 
-        public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
-
         public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
 
         public T GetComponentInChildren<T>() { return m_GameObject.GetComponentInChildren<T>(); }
-
-        public void SendMessage(string methodName) { m_GameObject.SendMessage(methodName); }
-
-        public void SendMessage(string methodName, object value) { m_GameObject.SendMessage(methodName, value); }
 
         internal object MemberwiseCloneComponent() { return MemberwiseClone(); }
 
@@ -312,14 +291,6 @@ namespace UnityEngine {
             }
             return EngineHost.StartCoroutine(this, routine);
         }
-
-        public void StopAllCoroutines() {
-            EngineHost.StopCoroutines(this);
-        }
-
-        public static void print(object message) {
-            Debug.Log(message);
-        }
     }
 
     // Positions and scales only: rotation is kept but never moves a point.
@@ -350,8 +321,6 @@ namespace UnityEngine {
             get { return m_Parent; }
             set { SetParent(value, true); }
         }
-
-        public void SetParent(Transform p) { SetParent(p, true); }
 
         public void SetParent(Transform p, bool worldPositionStays) {
             for (var a = p; a != null; a = a.m_Parent) {

@@ -17,17 +17,12 @@ namespace UnityEngine {
 
         // Default: the StreamingAssets copy beside the program; a test may point it at a copy.
         public static string streamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string dataPath { get { return AppContext.BaseDirectory; } }
         public static bool isEditor { get { return false; } }
         public static bool isPlaying { get { return true; } }
         public static bool isMobilePlatform { get { return false; } }
         public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
         public static string version { get { return "1.0"; } }
         public static int targetFrameRate { get; set; } = -1;
-
-        public static void Quit() {
-            PlayerPrefs.Save();
-        }
     }
 
     // Kept in memory; read from <persistentDataPath>/PlayerPrefs.json on first use (again when
@@ -54,8 +49,6 @@ namespace UnityEngine {
 
         public static void SetInt(string key, int value) { Values[key] = value; }
 
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
-
         public static float GetFloat(string key, float defaultValue) {
             object v;
             return Values.TryGetValue(key, out v) && v is float ? (float)v : defaultValue;
@@ -73,10 +66,6 @@ namespace UnityEngine {
         public static void SetString(string key, string value) { Values[key] = value ?? ""; }
 
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
-
-        public static void DeleteKey(string key) { Values.Remove(key); }
-
-        public static void DeleteAll() { Values.Clear(); }
 
         // File layout: { "ints": {..}, "floats": {..}, "strings": {..} }, keys sorted.
         public static void Save() {
@@ -220,14 +209,6 @@ namespace UnityEngine {
 
         public static void LogError(object message) {
             Console.Out.WriteLine("Error: " + Text(message));
-        }
-
-        public static void LogException(Exception exception) {
-            Console.Out.WriteLine("Error: " + Text(exception));
-        }
-
-        public static void LogFormat(string format, params object[] args) {
-            Log(string.Format(format, args));
         }
 
         static string Text(object message) {

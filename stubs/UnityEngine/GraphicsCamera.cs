@@ -2,19 +2,10 @@
 namespace UnityEngine.Rendering {
     public enum GraphicsTier {
         Tier1 = 0,
-        Tier2 = 1,
-        Tier3 = 2,
     }
 
     public enum GraphicsDeviceType {
-        Direct3D11 = 2,
         Null = 4,
-        OpenGLES2 = 8,
-        OpenGLES3 = 11,
-        Metal = 16,
-        OpenGLCore = 17,
-        Direct3D12 = 18,
-        Vulkan = 21,
     }
 }
 
@@ -22,7 +13,6 @@ namespace UnityEngine {
     // The camera looks along +z; its rotation is ignored. One orthographicSize is half the view
     // height in world units.
     public class Camera : Behaviour {
-        public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
         public Color backgroundColor { get; set; } = new Color(49f / 255f, 77f / 255f, 121f / 255f, 5f / 255f);
         public int cullingMask { get; set; } = -1;
@@ -75,14 +65,8 @@ namespace UnityEngine {
             Vector3 p = WorldToScreenPoint(position);
             return new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
         }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position) {
-            return ScreenToWorldPoint(new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z));
-        }
     }
 
     public class Light : Behaviour {
-        public Color color { get; set; } = Color.white;
-        public float intensity { get; set; } = 1f;
     }
 }

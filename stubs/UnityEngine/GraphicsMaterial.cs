@@ -4,7 +4,6 @@ using System.Collections.Generic;
 namespace UnityEngine {
     public class Material : Object {
         Dictionary<string, float> m_Floats = new Dictionary<string, float>();
-        Dictionary<string, Color> m_Colors = new Dictionary<string, Color>();
 
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
@@ -22,28 +21,10 @@ namespace UnityEngine {
             mainTextureOffset = source.mainTextureOffset;
             renderQueue = source.renderQueue;
             m_Floats = new Dictionary<string, float>(source.m_Floats);
-            m_Colors = new Dictionary<string, Color>(source.m_Colors);
         }
 
         public void SetFloat(string propertyName, float value) {
             m_Floats[propertyName] = value;
-        }
-
-        public float GetFloat(string propertyName) {
-            float value;
-            return m_Floats.TryGetValue(propertyName, out value) ? value : 0f;
-        }
-
-        // "_Color" is the main colour, as in the engine's standard shaders.
-        public void SetColor(string propertyName, Color value) {
-            if (propertyName == "_Color") color = value;
-            else m_Colors[propertyName] = value;
-        }
-
-        public Color GetColor(string propertyName) {
-            if (propertyName == "_Color") return color;
-            Color value;
-            return m_Colors.TryGetValue(propertyName, out value) ? value : new Color(0f, 0f, 0f, 0f);
         }
     }
 
@@ -68,11 +49,6 @@ namespace UnityEngine {
         public Material[] materials {
             get { return (Material[])m_Materials.Clone(); }
             set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); }
-        }
-
-        public Material[] sharedMaterials {
-            get { return materials; }
-            set { materials = value; }
         }
 
         protected internal override void OnCloned(Component source) {

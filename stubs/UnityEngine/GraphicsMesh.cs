@@ -43,10 +43,6 @@ namespace UnityEngine {
             set { m_Triangles = CopyInto(m_Triangles, value); }
         }
 
-        public int vertexCount {
-            get { return m_Vertices.Length; }
-        }
-
         // Area-weighted vertex normals: each triangle adds its unnormalised face normal
         // Cross(v1 - v0, v2 - v0) to its three vertices, then every sum is normalised.
         public void RecalculateNormals() {
@@ -91,11 +87,6 @@ namespace UnityEngine {
         Mesh m_Mesh;
 
         public Mesh mesh {
-            get { return m_Mesh; }
-            set { m_Mesh = value; }
-        }
-
-        public Mesh sharedMesh {
             get { return m_Mesh; }
             set { m_Mesh = value; }
         }

@@ -8,16 +8,12 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace UnityEngine {
     public enum TextureFormat {
-        Alpha8 = 1,
         RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
     }
 
     public enum TextureWrapMode {
-        Repeat = 0,
         Clamp = 1,
-        Mirror = 2,
     }
 
     // Pixels are stored row by row, row 0 being the BOTTOM row of the image.
@@ -71,48 +67,7 @@ namespace UnityEngine {
             return result;
         }
 
-        public void SetPixels32(Color32[] colors) {
-            if (colors == null) throw new ArgumentNullException("colors");
-            if (colors.Length < m_Pixels.Length) throw new ArgumentException("SetPixels32: the array has " + colors.Length + " pixels, the texture " + m_Pixels.Length);
-            for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = colors[i];
-        }
-
-        // Coordinates outside the texture follow wrapMode.
-        public Color GetPixel(int x, int y) {
-            if (m_Pixels.Length == 0) return new Color(0f, 0f, 0f, 0f);
-            return m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
-        }
-
-        int Wrap(int v, int size) {
-            switch (wrapMode) {
-                case TextureWrapMode.Clamp:
-                    return v < 0 ? 0 : (v >= size ? size - 1 : v);
-                case TextureWrapMode.Mirror: {
-                    int period = size * 2;
-                    int m = ((v % period) + period) % period;
-                    return m < size ? m : period - 1 - m;
-                }
-                default:
-                    return ((v % size) + size) % size;
-            }
-        }
-
-        public void SetPixel(int x, int y, Color color) {
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            m_Pixels[y * m_Width + x] = color;
-        }
-
         public void Apply() { }
-
-        public void Apply(bool updateMipmaps) { }
-
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-
-        // Like the engine, the content after a resize is undefined: here it is cleared.
-        public bool Resize(int width, int height) {
-            Allocate(width, height);
-            return true;
-        }
 
         // Copies from RenderTexture.active (source rect in its pixels, origin bottom left). With
         // no active render texture the screen is read, which shows nothing: black.
@@ -209,12 +164,6 @@ namespace UnityEngine {
         }
 
         public static void ReleaseTemporary(RenderTexture temp) { }
-
-        public void Release() { }
-
-        public bool Create() {
-            return true;
-        }
     }
 
     public static partial class Graphics {

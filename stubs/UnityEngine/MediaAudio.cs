@@ -29,10 +29,6 @@ namespace UnityEngine {
             m_Playing = false;
         }
 
-        public void PlayOneShot(AudioClip clip) { }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale) { }
-
         // A non-looping source stops by itself once clip.length / |pitch| seconds of game time
         // have passed since Play.
         public bool isPlaying {

@@ -36,10 +36,6 @@ namespace UnityEngine {
             get { return true; }
         }
 
-        public float progress {
-            get { return 1f; }
-        }
-
         public byte[] bytes {
             get { return m_Bytes; }
         }
