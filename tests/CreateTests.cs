@@ -11,14 +11,6 @@ public class CreateTests {
         return Game.Find(name).GetComponent<Text>().text;
     }
 
-    static Game Saved(string key, int value) {
-        return new Game(dir => {
-            Application.persistentDataPath = dir;
-            PlayerPrefs.SetInt(key, value);
-            PlayerPrefs.Save();
-        });
-    }
-
     // the create starts, the base is poured and stirred until its stage is over
     static void Base(Game game, string proto) {
         game.Run("send OnCreateStart", "frames 2", "send OnCreateProto " + proto, "frames 65");
@@ -73,7 +65,7 @@ public class CreateTests {
     [InlineData(2, 1, 0)]
     [InlineData(1, 0, 2)]
     public void EveryThirdCreateShowsAReadyAd(int counter, int ads, int nextCounter) {
-        using (var game = Saved("AdCreateCounter", counter)) {
+        using (var game = Game.Saved("AdCreateCounter=" + counter)) {
             game.AllowAds();
             Advertisement.SetReadyForTest(true);
             game.Run("send OnCreateStart", "frames 2");
@@ -119,7 +111,7 @@ public class CreateTests {
     [InlineData(true)]
     [InlineData(false)]
     public void GreenscreenBlendsTheChosenImageOrCancels(bool firstTime) {
-        using (var game = Saved("GreenScreen", firstTime ? 0 : 1)) {
+        using (var game = Game.Saved("GreenScreen=" + (firstTime ? 0 : 1))) {
             Base(game, "__greenscreen");
             if (!firstTime) {
                 // no image chosen

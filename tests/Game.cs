@@ -38,6 +38,17 @@ public class Game : IDisposable {
         host = new Host(dir);
     }
 
+    // a game saved by an earlier run with these PlayerPrefs ints, each "key=value"
+    public static Game Saved(params string[] prefs) {
+        return new Game(dir => {
+            Application.persistentDataPath = dir;
+            foreach (var pref in prefs) {
+                PlayerPrefs.SetInt(pref.Split('=')[0], int.Parse(pref.Split('=')[1]));
+            }
+            PlayerPrefs.Save();
+        });
+    }
+
     public Slimer slimer {
         get { return host.slimer; }
     }

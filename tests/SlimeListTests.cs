@@ -8,16 +8,6 @@ using UnityEngine.UI;
 using Xunit;
 
 public class SlimeListTests {
-    // a saved game: its credits and a slime bought earlier
-    static Action<string> Saved(int credits, string purchased = null) {
-        return dir => {
-            Application.persistentDataPath = dir;
-            PlayerPrefs.SetInt("credits", credits);
-            if (purchased != null) PlayerPrefs.SetInt("Purchased_" + purchased, 1);
-            PlayerPrefs.Save();
-        };
-    }
-
     static Transform Grid() {
         return Game.Find("SlimeGrid").transform;
     }
@@ -37,7 +27,7 @@ public class SlimeListTests {
 
     [Fact]
     public void ListShowsCategoriesSlimesWithStateAndScrollsToCategory() {
-        using (var game = new Game(Saved(2000))) {
+        using (var game = Game.Saved("credits=2000")) {
             game.Run("send OnShowSlimeSelection", "frames 2");
             var shown = new List<string>();
             foreach (Transform child in Grid()) {
@@ -68,7 +58,7 @@ public class SlimeListTests {
     [InlineData(true)]
     [InlineData(false)]
     public void OwnedSlimeIsPickedAndEverySixthChangeShowsAReadyAd(bool adReady) {
-        using (var game = new Game(Saved(0, "sticky-blue"))) {
+        using (var game = Game.Saved("Purchased_sticky-blue=1")) {
             Advertisement.SetReadyForTest(adReady);
             game.AllowAds();
             for (int i = 0; i < 6; i++) {
@@ -86,7 +76,7 @@ public class SlimeListTests {
 
     [Fact]
     public void AvailableSlimeIsBoughtAndLockedOneIsAwardedByVideo() {
-        using (var game = new Game(Saved(2000))) {
+        using (var game = Game.Saved("credits=2000")) {
             game.Run("send OnShowSlimeSelection", "click sticky-blue");
             Assert.Equal("1,500", Text("SlimeAvailablePanel", "PriceText"));
             game.Run("click BuyButton");
