@@ -46,6 +46,14 @@ public class RulesTests {
         }
     }
 
+    [Fact]
+    public void RightToLeftLabelIsShownInDisplayOrder() {
+        using (var game = new Game()) {
+            game.Run("send OnCreateStart", "send OnChangeCreateLabel שלום abc");
+            Assert.Equal("abc םולש", Game.Find("DisplayText").GetComponent<UnityEngine.UI.Text>().text);
+        }
+    }
+
     [Theory]
     [InlineData("???")] // base64 with a '/'
     [InlineData("שלום")]
