@@ -6,13 +6,10 @@ using UnityEngine;
 /// over time, up to MAX_GUESSES.
 /// </summary>
 public class GuessingGame : MonoBehaviour {
-    public const int MAX_GUESSES = 3;
-    public const int SECONDS_PER_GUESS = 4 * 60 * 60;
+    const int MAX_GUESSES = 3;
+    const int SECONDS_PER_GUESS = 4 * 60 * 60;
     const string COUNT_KEY = "GuessCount";
     const string TIME_KEY = "GuessRefillTime";
-
-    [NonSerialized]
-    public int hiddenCup = -1; // where this round's slime hides
 
     // Adds the guesses that came back since the refill time and moves that time on.
     int Refill() {
@@ -50,7 +47,6 @@ public class GuessingGame : MonoBehaviour {
 
     public void Init() {
         PlayerPrefs.SetInt(COUNT_KEY, Refill() - 1);
-        hiddenCup = UnityEngine.Random.Range(0, 3);
         Debug.Log("Guessing round started");
     }
 }

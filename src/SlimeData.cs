@@ -37,7 +37,7 @@ public class SlimeData {
     [DataMember] public bool allowChildStretch;
 
     // a texture named USER_TEXTURE (the green-screen image) is kept here as PNG
-    public const string USER_TEXTURE = "__user";
+    const string USER_TEXTURE = "__user";
     [DataMember] public string textureName;
     [DataMember] public byte[] textureData;
 

@@ -10,7 +10,7 @@ using UnityEngine;
 public static class SlimeStorage {
     const string EXTENSION = ".slm";
     const string ICON_EXTENSION = ".jpg";
-    public const string USER_PREFIX = "__user_";
+    const string USER_PREFIX = "__user_";
 
     public static string GetPersistentFilePath() {
         return Path.Combine(Application.persistentDataPath, "Slimes");
