@@ -1269,6 +1269,7 @@ public class Slimer : MonoBehaviour {
                 m++;
             }
         }
+        SlimeAvailBadge.SetActive(m > 0);
     }
 
     public static string FormatCredit(int n) {
@@ -2638,8 +2639,8 @@ public class Slimer : MonoBehaviour {
     public void OnChangeCategory(string category) {
         if (!categories.ContainsKey(category.ToLower())) {
             Debug.LogWarning("Unable to locate category: " + category);
+            return;
         }
-        // If the category is missing, the warning above is followed by an exception here.
         var selectCat = categories[category.ToLower()];
         var destRect = selectCat.GetComponent<RectTransform>();
         var scrollRect = SlimeGrid.GetComponent<RectTransform>();

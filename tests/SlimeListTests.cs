@@ -51,6 +51,9 @@ public class SlimeListTests {
             Assert.Equal(1800f, grid.anchoredPosition.y, 3);
             game.Run("send OnChangeCategory Classic", "frames 5");
             Assert.Equal(600f, grid.anchoredPosition.y, 3);
+            game.Run("send OnChangeCategory Nope", "frames 5");
+            Assert.Contains("Unable to locate category: Nope", game.Log);
+            Assert.Equal(600f, grid.anchoredPosition.y, 3);
         }
     }
 
@@ -77,10 +80,13 @@ public class SlimeListTests {
     [Fact]
     public void AvailableSlimeIsBoughtAndLockedOneIsAwardedByVideo() {
         using (var game = Game.Saved("credits=2000")) {
+            game.Run("frames 1");
+            Assert.True(Game.IsActive("SlimeAvailBadge"));
             game.Run("send OnShowSlimeSelection", "click sticky-blue");
             Assert.Equal("1,500", Text("SlimeAvailablePanel", "PriceText"));
             game.Run("click BuyButton");
             Assert.False(Game.IsActive("SlimeAvailablePanel"));
+            Assert.False(Game.IsActive("SlimeAvailBadge"));
             Assert.Contains("slime: sticky-blue, cost: 1500, credits: 500", game.LastEvent("BuySlime"));
             game.Restart();
             game.Run("send OnShowSlimeSelection", "frames 2");
