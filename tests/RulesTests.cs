@@ -49,8 +49,8 @@ public class RulesTests {
     [Fact]
     public void RightToLeftLabelIsShownInDisplayOrder() {
         using (var game = new Game()) {
-            game.Run("send OnCreateStart", "send OnChangeCreateLabel שלום abc");
-            Assert.Equal("abc םולש", Game.Find("DisplayText").GetComponent<UnityEngine.UI.Text>().text);
+            game.Run("send OnCreateStart", "send OnChangeCreateLabel שלום (12) abc");
+            Assert.Equal("abc (12) םולש", Game.Find("DisplayText").GetComponent<UnityEngine.UI.Text>().text);
         }
     }
 
