@@ -99,10 +99,16 @@ public class Host {
             Send(words[1], words.Length > 2 ? string.Join(" ", words.Skip(2)) : null);
             break;
         case "click":
-            GameObject.Find(words[1]).GetComponent<Button>().onClick.Invoke();
+            var button = Active<Button>(words[1]);
+            if (button != null) {
+                button.onClick.Invoke();
+            }
             break;
         case "type":
-            GameObject.Find(words[1]).GetComponent<InputField>().text = rest;
+            var field = Active<InputField>(words[1]);
+            if (field != null) {
+                field.text = rest;
+            }
             break;
         case "choose":
             UnityEditor.EditorUtility.nextOpenFilePath = string.Join(" ", words.Skip(1));
@@ -117,6 +123,16 @@ public class Host {
         default:
             throw new ArgumentException("Unknown command: " + line);
         }
+    }
+
+    // the component T on the active object of that name; else null, and one line says what is missing
+    static T Active<T>(string name) where T : Component {
+        var go = GameObject.Find(name);
+        T component = go == null ? null : go.GetComponent<T>();
+        if (component == null) {
+            Console.WriteLine(go == null ? "No active object " + name : name + " has no " + typeof(T).Name);
+        }
+        return component;
     }
 
     static float Float(string text) {

@@ -95,14 +95,15 @@ public class CreateTests {
     [Fact]
     public void CancelReturnsToPlayAndStepsTheAdCounterBack() {
         using (var game = new Game()) {
-            game.Run("send OnCreateStart", "frames 2");
             Assert.Equal(1, PlayerPrefs.GetInt("AdCreateCounter"));
+            game.Run("send OnCreateStart", "frames 2");
+            Assert.Equal(2, PlayerPrefs.GetInt("AdCreateCounter"));
             game.Run("send OnCreateProto _default", "frames 30", "send OnCreateCancel", "frames 5");
             Assert.False(Game.IsActive("CreatePanel"));
             Assert.False(Game.IsActive("Bowl"));
             Assert.False(Game.IsActive("BusyPanel"));
             Assert.True(Game.IsActive("RecPanel"));
-            Assert.Equal(0, PlayerPrefs.GetInt("AdCreateCounter"));
+            Assert.Equal(1, PlayerPrefs.GetInt("AdCreateCounter"));
             Assert.Contains("proto: _default, color: -1", game.LastEvent("CreateCancel"));
         }
     }

@@ -60,13 +60,13 @@ public class SlimeListTests {
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void OwnedSlimeIsPickedAndEverySixthChangeShowsAReadyAd(bool adReady) {
+    public void OwnedSlimeIsPickedAndTheThirdThenEverySixthChangeShowsAReadyAd(bool adReady) {
         using (var game = Game.Saved("Purchased_sticky-blue=1")) {
             Advertisement.SetReadyForTest(adReady);
-            game.AllowAds();
-            for (int i = 0; i < 6; i++) {
-                game.Run("send OnShowSlimeSelection", i % 2 == 0 ? "click _default" : "click sticky-blue");
-                Assert.Equal(adReady && i == 5 ? 1 : 0, Advertisement.ShowCount);
+            for (int i = 0; i < 9; i++) {
+                game.AllowAds();
+                game.Run("send OnShowSlimeSelection", i % 2 == 0 ? "click sticky-blue" : "click _default");
+                Assert.Equal(adReady ? (i >= 8 ? 2 : i >= 2 ? 1 : 0) : 0, Advertisement.ShowCount);
             }
             Assert.NotNull(game.LastEvent(adReady ? "AdChange" : "AdNotReady"));
             Assert.Contains("slime: sticky-blue", game.LastEvent("ChangeSlime"));

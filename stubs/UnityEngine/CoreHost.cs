@@ -34,10 +34,12 @@ namespace UnityEngine {
             public MethodInfo start;
             public MethodInfo update;
             public MethodInfo lateUpdate;
+            public MethodInfo applicationPause;
         }
 
         // Calls Awake on every scene behaviour not yet awoken whose object is active, in creation
-        // order. From now on new behaviours are awoken as soon as they are added.
+        // order, each followed by OnApplicationPause(false) as the engine sends it at start. From
+        // now on new behaviours are awoken as soon as they are added.
         public static void Awake() {
             s_Running = true;
             for (int i = 0; i < s_Behaviours.Count; i++) {
@@ -110,13 +112,14 @@ namespace UnityEngine {
             m.start = FindMessageMethod(type, "Start");
             m.update = FindMessageMethod(type, "Update");
             m.lateUpdate = FindMessageMethod(type, "LateUpdate");
+            m.applicationPause = FindMessageMethod(type, "OnApplicationPause", typeof(bool));
             s_Methods[type] = m;
             return m;
         }
 
-        static MethodInfo FindMessageMethod(Type type, string name) {
+        static MethodInfo FindMessageMethod(Type type, string name, params Type[] parameters) {
             for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType) {
-                var mi = t.GetMethod(name, AnyInstance, null, Type.EmptyTypes, null);
+                var mi = t.GetMethod(name, AnyInstance, null, parameters, null);
                 if (mi != null) return mi;
             }
             return null;
@@ -144,6 +147,7 @@ namespace UnityEngine {
         static void CallAwake(MonoBehaviour b) {
             b.m_Awoken = true;
             if (b.m_Methods.awake != null) Invoke(b.m_Methods.awake, b, null);
+            if (b.m_Methods.applicationPause != null) Invoke(b.m_Methods.applicationPause, b, new object[] { false });
         }
 
         static void CallStart(MonoBehaviour b) {
