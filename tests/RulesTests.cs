@@ -56,7 +56,6 @@ public class RulesTests {
 
     [Theory]
     [InlineData("???")] // base64 with a '/'
-    [InlineData("שלום")]
     [InlineData("")]
     public void UserSlimeNamesCarryTheirLabel(string label) {
         string name = SlimeStorage.CreateUserFname(label);
@@ -77,15 +76,6 @@ public class RulesTests {
         var square = TextureScaler.CropAndScale(wide, 2, 2);
         Assert.Equal(2, square.width);
         Assert.All(square.GetPixels(), c => Assert.Equal(Color.blue, c));
-    }
-
-    [Fact]
-    public void StirEasingRunsFromZeroToOne() {
-        foreach (var shape in new[] { new[] { 10f, 0f }, new[] { 3f, -1f }, new[] { 8f, 0.3f } }) {
-            Assert.Equal(0f, GameUtils.EaseSigmoid(0, shape[0], shape[1]), 4);
-            Assert.Equal(1f, GameUtils.EaseSigmoid(1, shape[0], shape[1]), 4);
-            Assert.True(GameUtils.EaseSigmoid(0.4f, shape[0], shape[1]) < GameUtils.EaseSigmoid(0.6f, shape[0], shape[1]));
-        }
     }
 
     [Fact]

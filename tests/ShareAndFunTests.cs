@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using SixLabors.ImageSharp;
 using UnityEngine;
 using UnityEngine.UI;
@@ -62,6 +63,8 @@ public class ShareAndFunTests {
         using (var game = new Game()) {
             game.Stir(5600); // over three minutes of play, but the first run is today
             game.Run("send OnShowSlimeSelection");
+            var moveTime = typeof(Slimer).GetField("slimeMoveTime", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.True((float)moveTime.GetValue(game.slimer) > 180);
             Assert.False(Part("RatePanel").activeSelf);
 
             game.Run("send OnRate 5");

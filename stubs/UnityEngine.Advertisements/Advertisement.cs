@@ -1,4 +1,4 @@
-// Ad service stand-in: no ad is ready unless a test says so; Show answers with the result a test chose.
+// Ad service stand-in: no ad is ready unless a test says so; Show answers that the ad finished.
 using System;
 
 namespace UnityEngine.Advertisements
@@ -17,7 +17,6 @@ namespace UnityEngine.Advertisements
 	public static class Advertisement
 	{
 		static bool ready;
-		static ShowResult result = ShowResult.Finished;
 
 		// How many ads were shown since the start or the last ResetForTest.
 		public static int ShowCount;
@@ -32,7 +31,7 @@ namespace UnityEngine.Advertisements
 			Debug.Log("Ad shown: " + placementId);
 			ShowCount++;
 			if (options != null && options.resultCallback != null) {
-				options.resultCallback(result);
+				options.resultCallback(ShowResult.Finished);
 			}
 		}
 
@@ -44,7 +43,6 @@ namespace UnityEngine.Advertisements
 		public static void ResetForTest()
 		{
 			ready = false;
-			result = ShowResult.Finished;
 			ShowCount = 0;
 		}
 	}

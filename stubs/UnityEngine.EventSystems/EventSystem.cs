@@ -10,11 +10,6 @@ namespace UnityEngine.EventSystems {
         }
 
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) { }
-
-        protected internal override void OnCloned(Component source) {
-            base.OnCloned(source);
-            current = this;
-        }
     }
 
     public class PointerEventData {

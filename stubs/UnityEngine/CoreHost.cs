@@ -447,7 +447,6 @@ namespace UnityEngine {
         static Touch[] s_Touches = new Touch[0];
         static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
 
         public static Vector3 acceleration { get { return s_Acceleration; } }
 
@@ -465,7 +464,7 @@ namespace UnityEngine {
             if (held) {
                 if (s_Held.Add(key)) s_Down.Add(key);
             } else {
-                if (s_Held.Remove(key)) s_Up.Add(key);
+                s_Held.Remove(key);
             }
         }
 
@@ -475,7 +474,6 @@ namespace UnityEngine {
 
         internal static void EndFrame() {
             s_Down.Clear();
-            s_Up.Clear();
         }
 
         internal static void Clear() {
@@ -483,7 +481,6 @@ namespace UnityEngine {
             s_Touches = new Touch[0];
             s_Held.Clear();
             s_Down.Clear();
-            s_Up.Clear();
         }
     }
 

@@ -13,22 +13,10 @@ namespace UnityEngine {
             set { m_Name = value; }
         }
 
-        // GameObject: deep copy placed at the scene root. Material: new Material(original).
-        // A component: its object is copied and the matching component of the copy returned.
+        // Materials are what the scripts copy this way: new Material(original).
         public static T Instantiate<T>(T original) where T : Object {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            object o = original;
-            var go = o as GameObject;
-            if (go != null) return (T)(object)GameObject.CloneAndRegister(go, null);
-            var mat = o as Material;
-            if (mat != null) return (T)(object)new Material(mat);
-            var comp = o as Component;
-            if (comp != null) {
-                int index = comp.gameObject.m_Components.IndexOf(comp);
-                var copy = GameObject.CloneAndRegister(comp.gameObject, null);
-                return (T)(object)copy.m_Components[index];
-            }
-            return (T)original.MemberwiseClone();
+            return (T)(object)new Material((Material)(object)original);
         }
 
         // The copy keeps the original's local position, rotation and scale under parent.
@@ -299,9 +287,6 @@ namespace UnityEngine {
         internal List<Transform> m_Children = new List<Transform>();
         internal Vector3 m_LocalPosition;
         internal Vector3 m_LocalScale = new Vector3(1f, 1f, 1f);
-        Vector3 m_LocalEuler;
-        Quaternion m_LocalRotation = new Quaternion(0f, 0f, 0f, 1f);
-        bool m_RotationStale;
 
         internal Transform() {
         }
@@ -309,9 +294,8 @@ namespace UnityEngine {
         internal void CopyValuesFrom(Transform src) {
             m_LocalPosition = src.m_LocalPosition;
             m_LocalScale = src.m_LocalScale;
-            m_LocalEuler = src.m_LocalEuler;
-            m_LocalRotation = src.m_LocalRotation;
-            m_RotationStale = src.m_RotationStale;
+            localEulerAngles = src.localEulerAngles;
+            localRotation = src.localRotation;
             var rt = this as RectTransform;
             var srt = src as RectTransform;
             if (rt != null && srt != null) rt.m_SizeDelta = srt.m_SizeDelta;
@@ -319,22 +303,16 @@ namespace UnityEngine {
 
         public Transform parent {
             get { return m_Parent; }
-            set { SetParent(value, true); }
         }
 
+        // The local position and scale are kept (the scripts pass worldPositionStays false).
         public void SetParent(Transform p, bool worldPositionStays) {
             for (var a = p; a != null; a = a.m_Parent) {
                 if (a == this) throw new InvalidOperationException("A transform cannot become a child of itself or of its own children.");
             }
-            Vector3 worldPos = position;
-            Vector3 worldScale = lossyScale;
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             m_Parent = p;
             if (p != null) p.m_Children.Add(this);
-            if (worldPositionStays) {
-                m_LocalPosition = p == null ? worldPos : p.InverseTransformPoint(worldPos);
-                m_LocalScale = p == null ? worldScale : Divide(worldScale, p.lossyScale);
-            }
             if (m_GameObject != null && m_GameObject.m_InScene) EngineHost.HierarchyActivityChanged(m_GameObject.activeInHierarchy);
         }
 
@@ -369,29 +347,10 @@ namespace UnityEngine {
             }
         }
 
-        // Angles in degrees, read back in 0..360.
-        public Vector3 localEulerAngles {
-            get { return m_LocalEuler; }
-            set {
-                m_LocalEuler = new Vector3(Quaternion.NormalizeAngle(value.x), Quaternion.NormalizeAngle(value.y), Quaternion.NormalizeAngle(value.z));
-                m_RotationStale = true;
-            }
-        }
+        // Kept as they are set: nothing reads a rotation back.
+        public Vector3 localEulerAngles { get; set; }
 
-        public Quaternion localRotation {
-            get {
-                if (m_RotationStale) {
-                    m_LocalRotation = Quaternion.Euler(m_LocalEuler.x, m_LocalEuler.y, m_LocalEuler.z);
-                    m_RotationStale = false;
-                }
-                return m_LocalRotation;
-            }
-            set {
-                m_LocalRotation = value;
-                m_RotationStale = false;
-                m_LocalEuler = value.eulerAngles;
-            }
-        }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
 
         public Vector3 TransformPoint(Vector3 p) {
             Vector3 s = lossyScale;

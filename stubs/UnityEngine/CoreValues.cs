@@ -78,47 +78,6 @@ namespace UnityEngine {
 
         public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
 
-        public static Quaternion operator *(Quaternion a, Quaternion b) {
-            return new Quaternion(
-                a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-                a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-                a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-                a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-        }
-
-        // Degrees; applied z first, then x, then y (the engine's order).
-        public static Quaternion Euler(float x, float y, float z) {
-            float hx = x * Mathf.Deg2Rad * 0.5f, hy = y * Mathf.Deg2Rad * 0.5f, hz = z * Mathf.Deg2Rad * 0.5f;
-            var qx = new Quaternion((float)Math.Sin(hx), 0f, 0f, (float)Math.Cos(hx));
-            var qy = new Quaternion(0f, (float)Math.Sin(hy), 0f, (float)Math.Cos(hy));
-            var qz = new Quaternion(0f, 0f, (float)Math.Sin(hz), (float)Math.Cos(hz));
-            return qy * qx * qz;
-        }
-
-        public Vector3 eulerAngles {
-            get {
-                float sinX = 2f * (w * x - y * z);
-                float ex, ey, ez;
-                if (Math.Abs(sinX) < 0.99999f) {
-                    ex = (float)Math.Asin(sinX);
-                    ey = (float)Math.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
-                    ez = (float)Math.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
-                } else {
-                    ex = (float)(Math.PI / 2) * Math.Sign(sinX);
-                    ey = (float)Math.Atan2(-2f * (x * z - w * y), 1f - 2f * (y * y + z * z));
-                    ez = 0f;
-                }
-                return new Vector3(NormalizeAngle(ex * Mathf.Rad2Deg), NormalizeAngle(ey * Mathf.Rad2Deg), NormalizeAngle(ez * Mathf.Rad2Deg));
-            }
-        }
-
-        internal static float NormalizeAngle(float degrees) {
-            degrees %= 360f;
-            if (degrees < 0f) degrees += 360f;
-            if (degrees >= 360f) degrees -= 360f;
-            return degrees;
-        }
-
         // The rotation whose forward (+z) axis points along forward, with world up kept up.
         public static Quaternion LookRotation(Vector3 forward) {
             Vector3 f = forward.normalized;
@@ -274,8 +233,6 @@ namespace UnityEngine {
 
     public static class Mathf {
         public const float PI = (float)Math.PI;
-        internal const float Deg2Rad = PI / 180f;
-        internal const float Rad2Deg = 180f / PI;
 
         public static float Sqrt(float f) { return (float)Math.Sqrt(f); }
         public static float Abs(float f) { return Math.Abs(f); }
@@ -364,32 +321,10 @@ namespace UnityEngine {
     }
 
     public enum KeyCode {
-        None = 0,
-        Backspace = 8,
         Tab = 9,
-        Return = 13,
-        Escape = 27,
-        Space = 32,
-        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52,
-        Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
         BackQuote = 96,
-        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106,
-        K = 107, L = 108, M = 109, N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116,
-        U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
-        Delete = 127,
-        UpArrow = 273,
-        DownArrow = 274,
-        RightArrow = 275,
-        LeftArrow = 276,
-        RightShift = 303,
         LeftShift = 304,
-        RightControl = 305,
         LeftControl = 306,
-        RightAlt = 307,
-        LeftAlt = 308,
-        Mouse0 = 323,
-        Mouse1 = 324,
-        Mouse2 = 325,
     }
 
     public enum TouchPhase {

@@ -1,10 +1,6 @@
 // Engine stand-in (Unity is not available here): materials and renderers.
-using System.Collections.Generic;
-
 namespace UnityEngine {
     public class Material : Object {
-        Dictionary<string, float> m_Floats = new Dictionary<string, float>();
-
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
         public Vector2 mainTextureScale { get; set; } = new Vector2(1f, 1f);
@@ -20,11 +16,10 @@ namespace UnityEngine {
             mainTextureScale = source.mainTextureScale;
             mainTextureOffset = source.mainTextureOffset;
             renderQueue = source.renderQueue;
-            m_Floats = new Dictionary<string, float>(source.m_Floats);
         }
 
+        // Shader properties change nothing here: nothing is rendered.
         public void SetFloat(string propertyName, float value) {
-            m_Floats[propertyName] = value;
         }
     }
 

@@ -122,12 +122,8 @@ namespace UnityEngine {
         }
 
         public byte[] EncodeToJPG() {
-            return EncodeToJPG(75);
-        }
-
-        public byte[] EncodeToJPG(int quality) {
             var encoder = new JpegEncoder();
-            encoder.Quality = Math.Max(1, Math.Min(100, quality));
+            encoder.Quality = 75;
             return Encode(encoder);
         }
 
@@ -152,10 +148,7 @@ namespace UnityEngine {
     public class RenderTexture : Texture {
         public static RenderTexture active { get; set; }
 
-        public int depth { get; set; }
-
         public RenderTexture(int width, int height, int depth) {
-            this.depth = depth;
             Allocate(width, height);
         }
 

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine {
     public class AudioClip : Object {
-        public float length { get; set; } = 1f;
+        public float length { get; } = 1f;
     }
 
     public class AudioSource : Behaviour {

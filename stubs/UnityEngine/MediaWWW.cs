@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 
 namespace UnityEngine {
-    public class WWW : IDisposable {
+    public class WWW {
         byte[] m_Bytes = new byte[0];
 
         // "file://PATH" or a plain path is read at once; any other scheme fails.
@@ -60,7 +60,5 @@ namespace UnityEngine {
                 return tex.LoadImage(m_Bytes) ? tex : null;
             }
         }
-
-        public void Dispose() { }
     }
 }
