@@ -1766,6 +1766,7 @@ public class Slimer : MonoBehaviour {
             vecData[i].isBubble = false;
             vecData[i].childBubbles = null;
             prevPos[i] = GameUtils.SetV3xyz(prevPos[i], null, null, 0);
+            newPos[i] = prevPos[i];
             audioBubblePop.Play();
             if (!OnboardPanel.activeSelf) {
                 AddCredits(FINGER_UP_CREDIT);
@@ -3573,7 +3574,7 @@ public class Slimer : MonoBehaviour {
         Bowl.SetActive(false);
         // Undoes the counter step taken when the create started, so a cancelled create does not
         // count toward the next ad.
-        int newCounter = PlayerPrefs.GetInt("AdCreateCounter", 0) - 1;
+        int newCounter = (PlayerPrefs.GetInt("AdCreateCounter", 0) + AD_CREATE_COUNTER_MAX - 1) % AD_CREATE_COUNTER_MAX;
         PlayerPrefs.SetInt("AdCreateCounter", newCounter);
         var eventData = new Dictionary<string, object>() {
                 { "state", createState },
