@@ -294,7 +294,7 @@ public class Slimer : MonoBehaviour {
     //Onboarding
 
     //demo finger
-    Lean.LeanFinger demoFinger;
+    LeanFinger demoFinger;
 
     [NonSerialized]
     public Camera MainCamera;
@@ -646,8 +646,7 @@ public class Slimer : MonoBehaviour {
         analyticsData.Add("shareExCount", PlayerPrefs.GetInt("ShareExCount", 0));
         analyticsData.Add("version", Application.version);
 
-        var eventData = analyticsData;
-        AnalyticsEvent("AppInit", eventData);
+        AnalyticsEvent("AppInit", analyticsData);
         foreach (var testType in productTester.ActiveTests) {
             string eventName = "AppInitTest" + testType + productTester.Test(testType);
             AnalyticsEvent(eventName, new Dictionary<string, object>());
@@ -717,9 +716,7 @@ public class Slimer : MonoBehaviour {
                     continue;
                 }
 
-                var showTimeNow = DateTime.Now;
-
-                var showTime = showTimeNow.AddHours(targetTimeHours);
+                var showTime = DateTime.Now.AddHours(targetTimeHours);
                 idSet[id] = true;
 
                 string chanMsg = "🎁 New DIY slime and decoration unlocked!";
@@ -794,7 +791,7 @@ public class Slimer : MonoBehaviour {
                 // This gives a shallow dome. The depth under the root is zero outside a radius of
                 // 0.6*xmax cells, so with xmax = 41 the curve reaches about 24.6 cells from the
                 // centre and the corners stay flat.
-                float ftmp = -Mathf.Sqrt(Mathf.Max(0, Mathf.Pow(xmax * 0.6f, 2) - Mathf.Pow(j - xmid, 2) - Mathf.Pow(i - ymid, 2))) / (float)(xmax) * xSize * 0.01f;
+                float ftmp = -Mathf.Sqrt(Mathf.Max(0, Mathf.Pow(xmax * 0.6f, 2) - Mathf.Pow(j - xmid, 2) - Mathf.Pow(i - ymid, 2))) / xmax * xSize * 0.01f;
                 origPos[ii] = new Vector3(Mathf.Lerp(0, xSize, j / (float)(xmax - 1)) - xSize / 2,
                                         Mathf.Lerp(0, ySize, i / (float)(ymax - 1)) - ySize / 2,
                                         ftmp);
@@ -1090,7 +1087,6 @@ public class Slimer : MonoBehaviour {
                     row.SetActive(true);
                     var newSlime = Instantiate(CreateButton, row.transform);
                     newSlime.SetActive(true);
-                    newSlime.SetActive(true);
                     rowIndex = (rowIndex + 1) % 2;
                 }
                 continue;
@@ -1177,8 +1173,7 @@ public class Slimer : MonoBehaviour {
         if (pixels.Length != defaultHSVs.Length) {
             throw new ArgumentException("pixels array size differs from defaultHSVs (" + pixels.Length + " != " + defaultHSVs.Length + ")");
         }
-        var baseHueChange = defaultTextureHue;
-        var actualHueChange = hue - baseHueChange;
+        var actualHueChange = hue - defaultTextureHue;
         // Brings the hue shift into [0,1). For example, target 0.1 with base 0.7 gives -0.6, which
         // becomes 0.4.
         if (actualHueChange > 1) {
@@ -1247,7 +1242,7 @@ public class Slimer : MonoBehaviour {
             return;
         int i1 = x1 + (y1 * xmax);
         int i2 = x2 + (y2 * xmax);
-        vecData[x1 + (y1 * xmax)].AddConstraint(i2, Vector3.Distance(origPos[i1], origPos[i2]), strength);
+        vecData[i1].AddConstraint(i2, Vector3.Distance(origPos[i1], origPos[i2]), strength);
     }
 
     void AddCredits(int count) {
@@ -1428,8 +1423,7 @@ public class Slimer : MonoBehaviour {
                 // Hours are dropped from the timer when they are zero. For example, 125 seconds
                 // shows as "02:05".
                 var fmt = (hours != 0) ? "{0:D2}:{1:D2}:{2:D2}" : "{1:D2}:{2:D2}";
-                string timerText = string.Format(fmt, hours, minutes, sec);
-                GuessTimerText.text = timerText;
+                GuessTimerText.text = string.Format(fmt, hours, minutes, sec);
             } else {
                 GuessUnavailablePanel.SetActive(false);
                 GuessAvailBadge.SetActive(true);
@@ -1813,7 +1807,7 @@ public class Slimer : MonoBehaviour {
         }
         // Mixes the pressed depth with the current one and the four edge neighbours (6:1:1:1:1) to
         // smooth the dent.
-        z2 = (6 * Mathf.Lerp(z2 * 1f, pos.z, 0.7f) + v1.z + v3.z + v4.z + v2.z) / (10f);
+        z2 = (6 * Mathf.Lerp(z2, pos.z, 0.7f) + v1.z + v3.z + v4.z + v2.z) / 10f;
         newVects.z = z2;
 
         if (flipProtectionLevel != FlipProtectionLevel.None) {
@@ -1987,8 +1981,7 @@ public class Slimer : MonoBehaviour {
 
     bool IsFlip(Vector3 v1, Vector3 v2) {
         // A positive z cross product means the triangle now faces the other way.
-        bool flip = Vector3.Cross(v1, v2).z > 0;
-        return flip;
+        return Vector3.Cross(v1, v2).z > 0;
     }
     Vector3 HandleTriangleFlip(ref Vector3 a1, ref Vector3 a2, ref Vector3 b1, ref Vector3 b2) {
         // Finds where the moved vertex path (a1→a2) meets the edge b1→b2. It returns a2 unchanged
@@ -2029,8 +2022,7 @@ public class Slimer : MonoBehaviour {
         intx = Mathf.Lerp(a1.x, intx, 0.9f);
         inty = Mathf.Lerp(a1.y, inty, 0.9f);
 
-        var interceptionVector = new Vector3(intx, inty, a2.z);
-        return interceptionVector;
+        return new Vector3(intx, inty, a2.z);
     }
 
     private string V2s(Vector2 v) {
@@ -2396,7 +2388,7 @@ public class Slimer : MonoBehaviour {
             Debug.LogError("Unable to change slime: " + slimeName);
             return SlimeNameToElement(DEFAULT_SLIME_NAME);
         }
-        throw new System.ArgumentException("Unable to load default slime: _default");
+        throw new ArgumentException("Unable to load default slime: _default");
     }
     public void OnChangeSlime(string slimeName) {
         var selectedSlime = SlimeNameToElement(slimeName);
@@ -2649,7 +2641,7 @@ public class Slimer : MonoBehaviour {
         float bottomPadding = -scrollRect.GetComponent<VerticalLayoutGroup>().padding.bottom;
         var destPos = bottomPadding - destRect.localPosition.y;
 
-        var destScroll = GameUtils.SetV2xy(scrollRect.GetComponent<RectTransform>().anchoredPosition, null, destPos);
+        var destScroll = GameUtils.SetV2xy(scrollRect.anchoredPosition, null, destPos);
         float passedDist = Mathf.Abs(scrollRect.anchoredPosition.y - destPos);
         // The duration is in view heights. A jump of more than one height is refused.
         float duration = passedDist / scrollRect.rect.height;
@@ -2944,7 +2936,7 @@ public class Slimer : MonoBehaviour {
             float hue, saturation, value;
             Color.RGBToHSV(pixels[i], out hue, out saturation, out value);
             hue = (defaultHSVs[i][0] - defaultTextureHue + hue) % 1;
-            pixels[i] = (reusablePixels[i] + pixels[i] * 1) / 2;
+            pixels[i] = (reusablePixels[i] + pixels[i]) / 2;
         }
 
         texture.SetPixels(pixels);
@@ -3026,8 +3018,7 @@ public class Slimer : MonoBehaviour {
             }
             return true;
         }
-        var da = new Dictionary<string, object>();
-        AnalyticsEvent("ElementLock", da);
+        AnalyticsEvent("ElementLock", new Dictionary<string, object>());
         ElementUnavailablePanel.SetActive(true);
         bool isProto = elemType == "proto";
         GameUtils.FindDeepChild(ElementUnavailablePanel, "ProtoText").SetActive(isProto);
@@ -3258,7 +3249,7 @@ public class Slimer : MonoBehaviour {
 
             while (d < 1.0f) {
                 if (!isCreateActive) break;
-                float scale = Mathf.Lerp(20f, 4, Mathf.Pow(d / 1f, 0.04f));
+                float scale = Mathf.Lerp(20f, 4, Mathf.Pow(d, 0.04f));
                 colormat.mainTextureScale = new Vector2(scale, scale);
                 float offset = (1f - scale) * 0.5f;
                 colormat.mainTextureOffset = new Vector2(offset, offset);
@@ -3420,7 +3411,7 @@ public class Slimer : MonoBehaviour {
                     var child = children[children.Count - 1];
                     vecData[child.v].velocity += new Vector3(0, 0, 0.2f);
                 }
-                StirSlider.value = children != null && ChildObjectCount > 0 ? (float)(children.Count) / ChildObjectCount : 0;
+                StirSlider.value = children != null && ChildObjectCount > 0 ? (float)children.Count / ChildObjectCount : 0;
                 if (!(Application.isEditor && Input.GetKey(KeyCode.LeftShift))) {
                     if (isCreateActive) {
                         yield return null;
@@ -3593,7 +3584,7 @@ public class Slimer : MonoBehaviour {
         if (eventData != null) {
             var list = new List<string>();
             foreach (KeyValuePair<string, object> kv in eventData) {
-                list.Add(kv.Key + ": " + Facebook.Unity.Utilities.ToStringNullOk(kv.Value));
+                list.Add(kv.Key + ": " + Utilities.ToStringNullOk(kv.Value));
             }
             dataStr = string.Join(", ", list.ToArray());
         }
@@ -3601,15 +3592,13 @@ public class Slimer : MonoBehaviour {
     }
 
     public static AnalyticsResult AnalyticsEvent(string name, Dictionary<string, object> eventData) {
-        var analyticsEventName = name;
-
-        AnalyticsResult user_res = Analytics.CustomEvent(analyticsEventName, eventData);
-        if (user_res != AnalyticsResult.Ok) {
-            Debug.LogWarning("Analytics event failed for '" + name + "'. Result: " + user_res);
+        AnalyticsResult result = Analytics.CustomEvent(name, eventData);
+        if (result != AnalyticsResult.Ok) {
+            Debug.LogWarning("Analytics event failed for '" + name + "'. Result: " + result);
         }
 
         try {
-            FB.LogAppEvent(analyticsEventName, null, eventData);
+            FB.LogAppEvent(name, null, eventData);
         } catch (NullReferenceException) {
             Debug.LogWarning("Unable to send FB analytics event for '" + name + "'");
         }
@@ -3638,11 +3627,11 @@ public class Slimer : MonoBehaviour {
                     }
                     i++;
                 }
-                FirebaseAnalytics.LogEvent(analyticsEventName, analyticsParams);
+                FirebaseAnalytics.LogEvent(name, analyticsParams);
             } catch (Exception e) {
                 Debug.LogWarning("Unable to send Firebase analytics event for '" + name + "': " + e.Message);
             }
         }
-        return user_res;
+        return result;
     }
 }
