@@ -216,7 +216,7 @@ public class Slimer : MonoBehaviour {
     GameObject OnboardPanel;
     GameObject DemoFinger;
 
-    int lastRecordFigerActiveFrame;
+    int lastRecordFingerActiveFrame;
 
     GameObject RecordPanel;
     GameObject SavePanel;
@@ -366,7 +366,7 @@ public class Slimer : MonoBehaviour {
 
     ProductTester productTester;
 
-    static Dictionary<string, string> dic = new Dictionary<string, string>() {
+    static Dictionary<string, string> categoryTranslations = new Dictionary<string, string>() {
         { "My Slimes", "我的软泥" },
         { "Classic", "经典" },
         { "Magical", "魔法" },
@@ -1067,15 +1067,15 @@ public class Slimer : MonoBehaviour {
                 string[] parts = lline.Trim().Replace("!", string.Empty).Split(';');
                 string origName = parts[0].Trim();
 
-                if (dic.ContainsKey(origName)) {
-                    header.transform.GetComponentInChildren<Text>().text = dic[origName];
+                if (categoryTranslations.ContainsKey(origName)) {
+                    header.transform.GetComponentInChildren<Text>().text = categoryTranslations[origName];
                 } else {
                     header.transform.GetComponentInChildren<Text>().text = origName;
                 }
 
                 if (parts.Length > 1) {
-                    var myText = Resources.Load<Texture2D>("UI/" + parts[1].Trim());
-                    GameUtils.FindDeepChild(header, "Icon").GetComponent<RawImage>().texture = myText;
+                    var icon = Resources.Load<Texture2D>("UI/" + parts[1].Trim());
+                    GameUtils.FindDeepChild(header, "Icon").GetComponent<RawImage>().texture = icon;
                 }
                 rowIndex = 0;
                 categories[origName.ToLower()] = header;
@@ -1258,13 +1258,13 @@ public class Slimer : MonoBehaviour {
             lastPopCredits = credits;
         }
 
-        int m = 0;
+        int availableCount = 0;
         foreach (var elem in slimeListElems) {
             if (elem.IsAvailable(credits)) {
-                m++;
+                availableCount++;
             }
         }
-        SlimeAvailBadge.SetActive(m > 0);
+        SlimeAvailBadge.SetActive(availableCount > 0);
     }
 
     public static string FormatCredit(int n) {
@@ -1302,7 +1302,7 @@ public class Slimer : MonoBehaviour {
         }
         framesCaptured++;
         if (isFingerActive) {
-            lastRecordFigerActiveFrame = framesCaptured;
+            lastRecordFingerActiveFrame = framesCaptured;
         }
         // The record button switches on only once a full 20-frame buffer exists and at least a
         // minute has passed since the first run. Before that, the idle timer keeps being reset.
@@ -1316,7 +1316,7 @@ public class Slimer : MonoBehaviour {
 
         // Capture stops three frames after the later of the last finger frame and the buffer size,
         // so the clip ends soon after the touch stops.
-        if (framesCaptured >= Mathf.Max(lastRecordFigerActiveFrame, MAX_RENDER_FRAMES) + 3 && !isFingerActive) {
+        if (framesCaptured >= Mathf.Max(lastRecordFingerActiveFrame, MAX_RENDER_FRAMES) + 3 && !isFingerActive) {
             return;
         }
         SlimeCaptureFrame capture;
@@ -1597,8 +1597,8 @@ public class Slimer : MonoBehaviour {
 
             fingerData.averageLocalDelta = Vector3.Lerp(fingerData.averageLocalDelta, posDif, 0.5f);
 
-            float finger_sx = posDif.magnitude;
-            targetSlimeMoveAudioVol = Mathf.Min(1, Mathf.Max(targetSlimeMoveAudioVol, finger_sx * 3));
+            float fingerMoveLength = posDif.magnitude;
+            targetSlimeMoveAudioVol = Mathf.Min(1, Mathf.Max(targetSlimeMoveAudioVol, fingerMoveLength * 3));
 
             // The buffers swap for each finger, so every finger reads the previous finger's
             // result.
@@ -1885,27 +1885,25 @@ public class Slimer : MonoBehaviour {
             int y = UnityEngine.Random.Range(3, ymax - 3);
 
             int i = vi(x, y);
-            // This name is inverted: true means no bubble lies within three cells and the spot is
-            // free.
-            bool tooClose = true;
+            bool isSpotFree = true;
             for (int yt = y - 3; yt <= y + 3; yt++) {
                 for (int xt = x - 3; xt <= x + 3; xt++) {
                     if (vecData[vi(xt, yt)].isBubble) {
-                        tooClose = false;
+                        isSpotFree = false;
                         break;
                     }
                 }
-                if (!tooClose) {
+                if (!isSpotFree) {
                     break;
                 }
             }
             var objPos = transform.TransformPoint(newPos[i]);
 
             if (!GameUtils.IsWorldVectorInScreen(objPos) || GameUtils.IsWorldVectorOverGUI(objPos)) {
-                tooClose = false;
+                isSpotFree = false;
             }
             if (!vecData[i].isCurrentlyFixed) {
-                if (tooClose) {
+                if (isSpotFree) {
                     float bubbleTopZ = -2.5f;
                     float bubbleDownZ = 0.5f;
                     if (isStickyBubble) {
@@ -2025,7 +2023,7 @@ public class Slimer : MonoBehaviour {
         return new Vector3(intx, inty, a2.z);
     }
 
-    private string V2s(Vector2 v) {
+    private string Vector2ToString(Vector2 v) {
         return string.Format("({0:0.000}, {1:0.000})", v.x, v.y);
     }
 
@@ -2067,7 +2065,7 @@ public class Slimer : MonoBehaviour {
         }
     }
 
-    void RecalcNormals0() {
+    void RecalcNormalsFromTriangles() {
         var norms = new Vector3[newPos.Length];
         for (int i = 0; i < tris.Length; i += 3) {
             int i1 = tris[i + 0];
@@ -2148,8 +2146,8 @@ public class Slimer : MonoBehaviour {
     }
 
     public void SaveIcon(string path) {
-        var txt = RenderSlimeIcon();
-        var bytes = txt.EncodeToJPG();
+        var icon = RenderSlimeIcon();
+        var bytes = icon.EncodeToJPG();
         File.WriteAllBytes(path, bytes);
     }
 
@@ -2325,9 +2323,9 @@ public class Slimer : MonoBehaviour {
     public void OnDeleteSlimeClick(SlimeUIElement slime) {
         GameUtils.FindDeepChild(SlimeDeletePanel, "DeleteImage").GetComponent<RawImage>().texture = slime.texture;
         SlimeDeletePanel.SetActive(true);
-        var buyButton = GameUtils.FindDeepChild(SlimeDeletePanel, "YesButton").GetComponent<Button>();
-        buyButton.onClick.RemoveAllListeners();
-        buyButton.onClick.AddListener(() => { OnDeleteOk(slime); });
+        var yesButton = GameUtils.FindDeepChild(SlimeDeletePanel, "YesButton").GetComponent<Button>();
+        yesButton.onClick.RemoveAllListeners();
+        yesButton.onClick.AddListener(() => { OnDeleteOk(slime); });
     }
 
     public void OnDeleteOk(SlimeUIElement slime) {
@@ -2410,13 +2408,13 @@ public class Slimer : MonoBehaviour {
             if (Advertisement.IsReady("video")) {
                 DisableSlimeGraphics();
                 var eventData = new Dictionary<string, object>() {
-                        { "counterMax", 6 }
+                        { "counterMax", AD_CHANGE_COUNTER_MAX }
                     };
                 AnalyticsEvent("AdChange", eventData);
                 ShowAdThenRun("video", thenRun);
             } else {
                 var eventData = new Dictionary<string, object>() {
-                        { "counterMax", 6 }
+                        { "counterMax", AD_CHANGE_COUNTER_MAX }
                     };
                 AnalyticsEvent("AdNotReady", eventData);
                 thenRun();
@@ -2636,22 +2634,22 @@ public class Slimer : MonoBehaviour {
         }
         var selectCat = categories[category.ToLower()];
         var destRect = selectCat.GetComponent<RectTransform>();
-        var scrollRect = SlimeGrid.GetComponent<RectTransform>();
+        var gridRect = SlimeGrid.GetComponent<RectTransform>();
         // the upper bounds of the grid view = height + padding
-        float bottomPadding = -scrollRect.GetComponent<VerticalLayoutGroup>().padding.bottom;
+        float bottomPadding = -gridRect.GetComponent<VerticalLayoutGroup>().padding.bottom;
         var destPos = bottomPadding - destRect.localPosition.y;
 
-        var destScroll = GameUtils.SetV2xy(scrollRect.anchoredPosition, null, destPos);
-        float passedDist = Mathf.Abs(scrollRect.anchoredPosition.y - destPos);
+        var destScroll = GameUtils.SetV2xy(gridRect.anchoredPosition, null, destPos);
+        float passedDist = Mathf.Abs(gridRect.anchoredPosition.y - destPos);
         // The duration is in view heights. A jump of more than one height is refused.
-        float duration = passedDist / scrollRect.rect.height;
+        float duration = passedDist / gridRect.rect.height;
         if (duration > 1) {
-            Debug.LogWarning("Invalid scroll dimensions. height=" + scrollRect.rect.height);
+            Debug.LogWarning("Invalid scroll dimensions. height=" + gridRect.rect.height);
             return;
         }
         // stop previous velocity
-        scrollRect.parent.GetComponent<ScrollRect>().velocity = Vector2.zero;
-        StartCoroutine(MoveRectTransformToAnchoredPos(scrollRect, destScroll, Mathf.Min(1, 0.5f * duration)));
+        gridRect.parent.GetComponent<ScrollRect>().velocity = Vector2.zero;
+        StartCoroutine(MoveRectTransformToAnchoredPos(gridRect, destScroll, Mathf.Min(1, 0.5f * duration)));
     }
 
     IEnumerator MoveRectTransformToAnchoredPos(RectTransform rtrans, Vector2 to, float duration) {
@@ -2982,11 +2980,11 @@ public class Slimer : MonoBehaviour {
         // The lock days come from the single digit before "Day" in the button name. A name without
         // that pattern will throw.
         int lockDays = Int32.Parse(btn.name.Substring(btn.name.IndexOf("Day") - 1, 1));
-        var aed = new UnavailableElementData();
-        aed.lockDays = lockDays;
-        aed.buttonObj = btn;
-        aed.elementType = elemType;
-        return aed;
+        var elementData = new UnavailableElementData();
+        elementData.lockDays = lockDays;
+        elementData.buttonObj = btn;
+        elementData.elementType = elemType;
+        return elementData;
     }
     bool SetUnavailableElement(string elemName, string elemType, int lockdays) {
         CurrentUnavailableElement = null;
