@@ -69,15 +69,15 @@ public class ChildSlime
 	public void Update(Vector3[] verts)
 	{
 		//get the vertices of the triangle which contains this vertex
-		var x1 = v;
-		var x2 = v+p2IndexDelta;
-		var x3 = v+p3IndexDelta;
+		var p1 = v;
+		var p2 = v+p2IndexDelta;
+		var p3 = v+p3IndexDelta;
 		//calculate a point on the triangle weighting the vertices by the random variables
-		float x = rPart1 * verts[x1].x + rPart2 * verts[x2].x + rPart3 * verts[x3].x;
-		float y = rPart1 * verts[x1].y + rPart2 * verts[x2].y + rPart3 * verts[x3].y;
+		float x = rPart1 * verts[p1].x + rPart2 * verts[p2].x + rPart3 * verts[p3].x;
+		float y = rPart1 * verts[p1].y + rPart2 * verts[p2].y + rPart3 * verts[p3].y;
 		// The 0.2 offset and the small negative zdelta keep decorations just in front of the
 		// surface and apart from each other.
-		float z = rPart1 * verts[x1].z + rPart2 * verts[x2].z + rPart3 * verts[x3].z + zdelta - 0.2f;
+		float z = rPart1 * verts[p1].z + rPart2 * verts[p2].z + rPart3 * verts[p3].z + zdelta - 0.2f;
 		go.transform.position=new Vector3(x,y,z);
 		//rotation: let this child slime hang below it's position on the main slime.
 		//let the direction of hang be calculated from the positions of vertices 2 and 3 for 3D and the line from v to v1 in 2D
@@ -85,8 +85,8 @@ public class ChildSlime
 		float yRotation = 0;
 		if(allow3dRotation)
 		{
-			var s2slope = verts[x2].z - verts[x1].z;
-			var s3slope = verts[x3].z - verts[x1].z;
+			var s2slope = verts[p2].z - verts[p1].z;
+			var s3slope = verts[p3].z - verts[p1].z;
 			xRotation = s2slope * 200.0f;
 			yRotation = s3slope * 200.0f;
 			xRotation = Mathf.Clamp(xRotation, -20, 20);

@@ -582,17 +582,17 @@ public class Slimer : MonoBehaviour {
         shakeDetectionThreshold *= shakeDetectionThreshold;
         lowPassValue = Input.acceleration;
 
-        var asrc = GetComponents<AudioSource>();
-        audioSlimeMove = asrc[0];
+        var audioSources = GetComponents<AudioSource>();
+        audioSlimeMove = audioSources[0];
         slimeMoveClipName = audioSlimeMove.clip.name;
 
-        audioSlimeStart = asrc[1];
-        audioSlimeStop = asrc[2];
-        audioBubble = asrc[3];
-        audioBubblePop = asrc[4];
+        audioSlimeStart = audioSources[1];
+        audioSlimeStop = audioSources[2];
+        audioBubble = audioSources[3];
+        audioBubblePop = audioSources[4];
 
-        audioDrip = asrc[5];
-        audioPour = asrc[6];
+        audioDrip = audioSources[5];
+        audioPour = audioSources[6];
 
         CreateSlimeList();
 
@@ -791,10 +791,10 @@ public class Slimer : MonoBehaviour {
                 // This gives a shallow dome. The depth under the root is zero outside a radius of
                 // 0.6*xmax cells, so with xmax = 41 the curve reaches about 24.6 cells from the
                 // centre and the corners stay flat.
-                float ftmp = -Mathf.Sqrt(Mathf.Max(0, Mathf.Pow(xmax * 0.6f, 2) - Mathf.Pow(j - xmid, 2) - Mathf.Pow(i - ymid, 2))) / xmax * xSize * 0.01f;
+                float domeZ = -Mathf.Sqrt(Mathf.Max(0, Mathf.Pow(xmax * 0.6f, 2) - Mathf.Pow(j - xmid, 2) - Mathf.Pow(i - ymid, 2))) / xmax * xSize * 0.01f;
                 origPos[ii] = new Vector3(Mathf.Lerp(0, xSize, j / (float)(xmax - 1)) - xSize / 2,
                                         Mathf.Lerp(0, ySize, i / (float)(ymax - 1)) - ySize / 2,
-                                        ftmp);
+                                        domeZ);
                 uv[ii] = new Vector2(Mathf.Lerp(0f, 1f, j / (float)(xmax - 1)),
                                     Mathf.Lerp(0f, 1f, i / (float)(ymax - 1)));
                 colors[ii] = Color.blue;
@@ -991,9 +991,9 @@ public class Slimer : MonoBehaviour {
                 int v = UnityEngine.Random.Range(1, xmax - 2) + xmax * UnityEngine.Random.Range(1, ymax - 1);
                 Vector3 objPos = transform.TransformPoint(origPos[v]);
                 if (GameUtils.IsWorldVectorInScreen(objPos)) {
-                    var cslm = new ChildSlime(obj, v, xmax, childScale, allowChild3dRotation, allowChildStretch); // gets and keeps its own reference to he script
-                    cslm.Update(newPos);
-                    children.Add(cslm);
+                    var childSlime = new ChildSlime(obj, v, xmax, childScale, allowChild3dRotation, allowChildStretch); // gets and keeps its own reference to the script
+                    childSlime.Update(newPos);
+                    children.Add(childSlime);
                     break;
                 }
             }
@@ -1711,10 +1711,10 @@ public class Slimer : MonoBehaviour {
         UpdateChildSlimes();
         RecalcNormals();
 
-        float sd = (audioSlimeMove.volume < targetSlimeMoveAudioVol) ? 0.8f : movementSoundDecayDuration;
+        float volumeLerp = (audioSlimeMove.volume < targetSlimeMoveAudioVol) ? 0.8f : movementSoundDecayDuration;
         // The volume rises toward the target at a lerp of 0.8 and falls at
         // movementSoundDecayDuration. Larger values give a slower fade.
-        audioSlimeMove.volume = Mathf.Lerp(targetSlimeMoveAudioVol, audioSlimeMove.volume, sd);
+        audioSlimeMove.volume = Mathf.Lerp(targetSlimeMoveAudioVol, audioSlimeMove.volume, volumeLerp);
 
         // reset vars back to normal
         currentPhysicsSpeed = Mathf.Lerp(physicsSpeed, currentPhysicsSpeed, GameUtils.LerpTimeFactor(0.8f));
